@@ -72,7 +72,7 @@ internal class Setup
 
     static byte[] ExtractAppendedZip()
     {
-        var self = Process.GetCurrentProcess().MainModule.FileName;
+        var self = typeof(Setup).Assembly.Location;
         using (var fs = File.OpenRead(self))
         {
             long len = fs.Length;
