@@ -1,5 +1,5 @@
 // Stand-in for the Node.js web app that the installer ships: answers on the installer's port.
 const http = require("http");
 http.createServer((req, res) => {
-    res.end("CRA stand-in app is running\n");
+    res.end("Stand-in app is running\n");
 }).listen(4204, () => console.log("Listening on http://localhost:4204"));
