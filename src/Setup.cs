@@ -87,8 +87,7 @@ internal class Setup
             fs.Seek(len - tail, SeekOrigin.Begin);
             var markerRead = new byte[marker.Length];
             if (fs.Read(markerRead, 0, markerRead.Length) != markerRead.Length) throw new Exception("Read marker failed");
-            int i;
-            for (i = 0; i < marker.Length; i++)
+            for (int i = 0; i < marker.Length; i++)
                 if (markerRead[i] != marker[i]) throw new Exception("Marker not found; corrupt Setup.exe");
             var szBuf = new byte[8];
             if (fs.Read(szBuf, 0, 8) != 8) throw new Exception("Read size failed");
